@@ -1,0 +1,69 @@
+using Xunit;
+
+namespace renbetec.Tests
+{
+	public class ProgramTests
+	{
+		private static readonly string BUILT = System.AppContext.BaseDirectory;
+		private static readonly string STUBS = System.IO.Path.Combine(BUILT, "../../../../stubs");
+
+		/// <summary>
+		/// Runs a command with the given text on its input; returns its exit code and what it printed.
+		/// </summary>
+		private static (int Code, string Output) Exec(string input, string file, params string[] args)
+		{
+			System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(file, args);
+			psi.RedirectStandardInput = true;
+			psi.RedirectStandardOutput = true;
+			using System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
+			p.StandardInput.Write(input);
+			p.StandardInput.Close();
+			string output = p.StandardOutput.ReadToEnd();
+			p.WaitForExit();
+			return (p.ExitCode, output);
+		}
+
+		/// <summary>
+		/// A fresh case folder; the program and the given stubs are copied into its app/ folder.
+		/// </summary>
+		private static string Install(out string app, params string[] tools)
+		{
+			string work = System.IO.Directory.CreateTempSubdirectory("renbetec").FullName;
+			app = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(work, "app")).FullName;
+			foreach (string f in new[] { "renbetec.dll", "renbetec.runtimeconfig.json" })
+				System.IO.File.Copy(System.IO.Path.Combine(BUILT, f), System.IO.Path.Combine(app, f));
+			foreach (string t in tools)
+				System.IO.File.Copy(System.IO.Path.Combine(STUBS, t), System.IO.Path.Combine(app, t));
+			return work;
+		}
+
+		private static (int Code, string Output) Run(string work)
+		{
+			return Exec("", "dotnet", System.IO.Path.Combine(work, "app", "renbetec.dll"), System.IO.Path.Combine(work, "rec.ts"));
+		}
+
+		[Fact]
+		public void NoArgumentPrintsUsageAndReturnsOne()
+		{
+			Install(out string app);
+			// ReadKey needs a terminal: script gives it one, and the x on its input is the key.
+			var (code, output) = Exec("x", "script", "-qec", "dotnet " + System.IO.Path.Combine(app, "renbetec.dll"), "/dev/null");
+			Assert.Contains("usage: renbetec.exe *.ts", output);
+			Assert.DoesNotContain("BonTsDemuxCLI", output);
+			Assert.Equal(1, code);
+		}
+
+		[Fact]
+		public void NoToolReportsEachAndLeavesNothing()
+		{
+			string work = Install(out _);
+			System.IO.File.WriteAllText(System.IO.Path.Combine(work, "rec.ts"), "");
+			var (code, output) = Run(work);
+			foreach (string t in new[] { "BonTsDemuxCLI.exe", "aften.exe", "logofindES.exe", "logoskipES.exe" })
+				Assert.Contains("NO " + t, output);
+			Assert.Contains("この怠け者めが！", output);
+			Assert.Equal(0, code);
+			Assert.Equal(new[] { "rec.ts" }, System.Array.ConvertAll(System.IO.Directory.GetFiles(work), System.IO.Path.GetFileName));
+		}
+	}
+}
