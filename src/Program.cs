@@ -132,7 +132,7 @@ namespace renbetec
 		/// </summary>
 		private static int do_demux(string target)
 		{
-			StringBuilder sb = new StringBuilder(string.Format("\"{0}\\{1}\"", HOME, "BonTsDemuxCLI.exe"));
+			StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "BonTsDemuxCLI.exe"));
 			StringBuilder sb2 = new StringBuilder(string.Format("\"{0}\"", target));
 			
 			System.Diagnostics.ProcessStartInfo psi =
@@ -146,7 +146,7 @@ namespace renbetec
 
 		private static int do_aften(string target_wav)
 		{
-			StringBuilder sb = new StringBuilder(string.Format("\"{0}{1}\"", HOME, "aften.exe"));
+			StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "aften.exe"));
 			StringBuilder sb2 = new StringBuilder();
 
 			string convert_to_ac3 = System.IO.Path.ChangeExtension(target_wav, "ac3");
@@ -178,7 +178,7 @@ namespace renbetec
 
 		private static int do_logofind(string target_m2v)
 		{
-			StringBuilder sb = new StringBuilder(string.Format("\"{0}{1}\"", HOME, "logofindES.exe"));
+			StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "logofindES.exe"));
 			StringBuilder sb2 = new StringBuilder(string.Format("\"{0}\"", target_m2v));
 
 			System.Diagnostics.ProcessStartInfo psi =
@@ -201,7 +201,7 @@ namespace renbetec
 
 			if(System.IO.File.Exists(target_m2v) && System.IO.File.Exists(target_logotxt))
 			{
-				StringBuilder sb = new StringBuilder(string.Format("\"{0}{1}\"", HOME, "logoskipES.exe"));
+				StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "logoskipES.exe"));
 				StringBuilder sb2 = new StringBuilder(string.Format("\"{0}\"", target_logotxt));
 				sb2.Append(string.Format(" \"{0}\"", target_m2v));
 

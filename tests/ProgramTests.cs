@@ -24,6 +24,15 @@ namespace renbetec.Tests
 		}
 
 		/// <summary>
+		/// Makes a two-second file of test picture and tone with ffmpeg, in the format its extension names.
+		/// </summary>
+		private static void Make(string path)
+		{
+			Exec("", "ffmpeg", "-nostdin", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=d=2:s=160x120:r=25",
+				"-f", "lavfi", "-i", "sine=d=2", path);
+		}
+
+		/// <summary>
 		/// A fresh case folder; the program and the given stubs are copied into its app/ folder.
 		/// </summary>
 		private static string Install(out string app, params string[] tools)
@@ -64,6 +73,32 @@ namespace renbetec.Tests
 			Assert.Contains("この怠け者めが！", output);
 			Assert.Equal(0, code);
 			Assert.Equal(new[] { "rec.ts" }, System.Array.ConvertAll(System.IO.Directory.GetFiles(work), System.IO.Path.GetFileName));
+		}
+
+		[Fact]
+		public void DemuxWritesM2vAndWavBesideTs()
+		{
+			string work = Install(out _, "BonTsDemuxCLI.exe");
+			Make(System.IO.Path.Combine(work, "rec.ts"));
+			Run(work);
+			Assert.True(System.IO.File.Exists(System.IO.Path.Combine(work, "rec.m2v")));
+			Assert.True(System.IO.File.Exists(System.IO.Path.Combine(work, "rec.wav")));
+		}
+
+		[Fact]
+		public void AftenEncodesWavToAc3AndDeletesWav()
+		{
+			string work = Install(out _, "aften.exe");
+			var (code, output) = Run(work);
+			Assert.DoesNotContain("Converting to ac3", output);
+			Assert.Equal(0, code);
+
+			string wav = System.IO.Path.Combine(work, "rec.wav");
+			Make(wav);
+			Run(work);
+			byte[] ac3 = System.IO.File.ReadAllBytes(System.IO.Path.Combine(work, "rec.ac3"));
+			Assert.Equal(new byte[] { 0x0B, 0x77 }, ac3[..2]);
+			Assert.False(System.IO.File.Exists(wav));
 		}
 	}
 }
