@@ -100,5 +100,29 @@ namespace renbetec.Tests
 			Assert.Equal(new byte[] { 0x0B, 0x77 }, ac3[..2]);
 			Assert.False(System.IO.File.Exists(wav));
 		}
+
+		[Fact]
+		public void LogofindWritesLogoTxtWithFrameCount()
+		{
+			string work = Install(out _, "logofindES.exe");
+			Make(System.IO.Path.Combine(work, "rec.m2v"));
+			Run(work);
+			Assert.Equal("50", System.IO.File.ReadAllText(System.IO.Path.Combine(work, "rec.logo.txt")).Trim());
+		}
+
+		[Fact]
+		public void LogoskipStartsOnlyWithLogoTxt()
+		{
+			string work = Install(out _, "logoskipES.exe");
+			string m2v = System.IO.Path.Combine(work, "rec.m2v");
+			Make(m2v);
+			var (_, output) = Run(work);
+			Assert.Contains("Editing with logo scan", output);
+			Assert.DoesNotContain("logoskipES:", output);
+
+			System.IO.File.WriteAllText(System.IO.Path.Combine(work, "rec.logo.txt"), "50");
+			(_, output) = Run(work);
+			Assert.Contains("logoskipES: " + m2v + " keeps frames", output);
+		}
 	}
 }
