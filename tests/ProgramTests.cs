@@ -35,10 +35,10 @@ namespace renbetec.Tests
 		/// <summary>
 		/// A fresh case folder; the program and the given stubs are copied into its app/ folder.
 		/// </summary>
-		private static string Install(out string app, params string[] tools)
+		private static string Install(params string[] tools)
 		{
 			string work = System.IO.Directory.CreateTempSubdirectory("renbetec").FullName;
-			app = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(work, "app")).FullName;
+			string app = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(work, "app")).FullName;
 			foreach (string f in new[] { "renbetec.dll", "renbetec.runtimeconfig.json" })
 				System.IO.File.Copy(System.IO.Path.Combine(BUILT, f), System.IO.Path.Combine(app, f));
 			foreach (string t in tools)
@@ -54,9 +54,9 @@ namespace renbetec.Tests
 		[Fact]
 		public void NoArgumentPrintsUsageAndReturnsOne()
 		{
-			Install(out string app);
+			string work = Install();
 			// ReadKey needs a terminal: script gives it one, and the x on its input is the key.
-			var (code, output) = Exec("x", "script", "-qec", "dotnet " + System.IO.Path.Combine(app, "renbetec.dll"), "/dev/null");
+			var (code, output) = Exec("x", "script", "-qec", "dotnet " + System.IO.Path.Combine(work, "app", "renbetec.dll"), "/dev/null");
 			Assert.Contains("usage: renbetec.exe *.ts", output);
 			Assert.DoesNotContain("BonTsDemuxCLI", output);
 			Assert.Equal(1, code);
@@ -65,7 +65,7 @@ namespace renbetec.Tests
 		[Fact]
 		public void NoToolReportsEachAndLeavesNothing()
 		{
-			string work = Install(out _);
+			string work = Install();
 			System.IO.File.WriteAllText(System.IO.Path.Combine(work, "rec.ts"), "");
 			var (code, output) = Run(work);
 			foreach (string t in new[] { "BonTsDemuxCLI.exe", "aften.exe", "logofindES.exe", "logoskipES.exe" })
@@ -78,7 +78,7 @@ namespace renbetec.Tests
 		[Fact]
 		public void DemuxWritesM2vAndWavBesideTs()
 		{
-			string work = Install(out _, "BonTsDemuxCLI.exe");
+			string work = Install("BonTsDemuxCLI.exe");
 			Make(System.IO.Path.Combine(work, "rec.ts"));
 			Run(work);
 			Assert.True(System.IO.File.Exists(System.IO.Path.Combine(work, "rec.m2v")));
@@ -88,7 +88,7 @@ namespace renbetec.Tests
 		[Fact]
 		public void AftenEncodesWavToAc3AndDeletesWav()
 		{
-			string work = Install(out _, "aften.exe");
+			string work = Install("aften.exe");
 			var (code, output) = Run(work);
 			Assert.DoesNotContain("Converting to ac3", output);
 			Assert.Equal(0, code);
@@ -104,7 +104,7 @@ namespace renbetec.Tests
 		[Fact]
 		public void LogofindWritesLogoTxtWithFrameCount()
 		{
-			string work = Install(out _, "logofindES.exe");
+			string work = Install("logofindES.exe");
 			Make(System.IO.Path.Combine(work, "rec.m2v"));
 			Run(work);
 			Assert.Equal("50", System.IO.File.ReadAllText(System.IO.Path.Combine(work, "rec.logo.txt")).Trim());
@@ -113,7 +113,7 @@ namespace renbetec.Tests
 		[Fact]
 		public void LogoskipStartsOnlyWithLogoTxt()
 		{
-			string work = Install(out _, "logoskipES.exe");
+			string work = Install("logoskipES.exe");
 			string m2v = System.IO.Path.Combine(work, "rec.m2v");
 			Make(m2v);
 			var (_, output) = Run(work);
