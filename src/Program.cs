@@ -140,6 +140,7 @@ namespace renbetec
 			mi_Process = System.Diagnostics.Process.Start(psi);
 
 			mi_Process.WaitForExit();
+			mi_Process.Dispose();
 			mi_Process = null;
 			return 0;
 		}
@@ -163,10 +164,13 @@ namespace renbetec
 				mi_Process = System.Diagnostics.Process.Start(psi);
 
 				mi_Process.WaitForExit();
+				bool encoded = mi_Process.ExitCode == 0;
+				mi_Process.Dispose();
 				mi_Process = null;
 
 				//変換終わったらwavを消す
-				System.IO.File.Delete(target_wav);
+				if(encoded)
+					System.IO.File.Delete(target_wav);
 
 			}
 
@@ -186,6 +190,7 @@ namespace renbetec
 			mi_Process = System.Diagnostics.Process.Start(psi);
 
 			mi_Process.WaitForExit();
+			mi_Process.Dispose();
 			mi_Process = null;
 
 
@@ -210,6 +215,7 @@ namespace renbetec
 				mi_Process = System.Diagnostics.Process.Start(psi);
 
 				mi_Process.WaitForExit();
+				mi_Process.Dispose();
 				mi_Process = null;
 			}
 
