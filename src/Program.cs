@@ -150,14 +150,14 @@ namespace renbetec
 			StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "aften.exe"));
 			StringBuilder sb2 = new StringBuilder();
 
-			string convert_to_ac3 = System.IO.Path.ChangeExtension(target_wav, "ac3");
+			string target_ac3 = System.IO.Path.ChangeExtension(target_wav, "ac3");
 
 			if(System.IO.File.Exists(target_wav))
 			{
 				// Passes a fixed 256 to the encoder's -b option; every recording gets the same
 				// setting.
 				sb2.Append("-b 256  ");
-				sb2.Append(string.Format("\"{0}\" \"{1}\"", target_wav, convert_to_ac3));
+				sb2.Append(string.Format("\"{0}\" \"{1}\"", target_wav, target_ac3));
 
 				System.Diagnostics.ProcessStartInfo psi =
 					new System.Diagnostics.ProcessStartInfo(sb.ToString(), sb2.ToString());
