@@ -132,11 +132,11 @@ namespace renbetec
 		/// </summary>
 		private static int do_demux(string target)
 		{
-			StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "BonTsDemuxCLI.exe"));
-			StringBuilder sb2 = new StringBuilder(string.Format("\"{0}\"", target));
+			StringBuilder tool_path = new StringBuilder(string.Format("{0}{1}", HOME, "BonTsDemuxCLI.exe"));
+			StringBuilder arguments = new StringBuilder(string.Format("\"{0}\"", target));
 			
 			System.Diagnostics.ProcessStartInfo psi =
-				new System.Diagnostics.ProcessStartInfo(sb.ToString(), sb2.ToString());
+				new System.Diagnostics.ProcessStartInfo(tool_path.ToString(), arguments.ToString());
 			mi_Process = System.Diagnostics.Process.Start(psi);
 
 			mi_Process.WaitForExit();
@@ -147,8 +147,8 @@ namespace renbetec
 
 		private static int do_aften(string target_wav)
 		{
-			StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "aften.exe"));
-			StringBuilder sb2 = new StringBuilder();
+			StringBuilder tool_path = new StringBuilder(string.Format("{0}{1}", HOME, "aften.exe"));
+			StringBuilder arguments = new StringBuilder();
 
 			string target_ac3 = System.IO.Path.ChangeExtension(target_wav, "ac3");
 
@@ -156,11 +156,11 @@ namespace renbetec
 			{
 				// Passes a fixed 256 to the encoder's -b option; every recording gets the same
 				// setting.
-				sb2.Append("-b 256  ");
-				sb2.Append(string.Format("\"{0}\" \"{1}\"", target_wav, target_ac3));
+				arguments.Append("-b 256  ");
+				arguments.Append(string.Format("\"{0}\" \"{1}\"", target_wav, target_ac3));
 
 				System.Diagnostics.ProcessStartInfo psi =
-					new System.Diagnostics.ProcessStartInfo(sb.ToString(), sb2.ToString());
+					new System.Diagnostics.ProcessStartInfo(tool_path.ToString(), arguments.ToString());
 				mi_Process = System.Diagnostics.Process.Start(psi);
 
 				mi_Process.WaitForExit();
@@ -182,11 +182,11 @@ namespace renbetec
 
 		private static int do_logofind(string target_m2v)
 		{
-			StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "logofindES.exe"));
-			StringBuilder sb2 = new StringBuilder(string.Format("\"{0}\"", target_m2v));
+			StringBuilder tool_path = new StringBuilder(string.Format("{0}{1}", HOME, "logofindES.exe"));
+			StringBuilder arguments = new StringBuilder(string.Format("\"{0}\"", target_m2v));
 
 			System.Diagnostics.ProcessStartInfo psi =
-				new System.Diagnostics.ProcessStartInfo(sb.ToString(), sb2.ToString());
+				new System.Diagnostics.ProcessStartInfo(tool_path.ToString(), arguments.ToString());
 			mi_Process = System.Diagnostics.Process.Start(psi);
 
 			mi_Process.WaitForExit();
@@ -206,12 +206,12 @@ namespace renbetec
 
 			if(System.IO.File.Exists(target_m2v) && System.IO.File.Exists(target_logotxt))
 			{
-				StringBuilder sb = new StringBuilder(string.Format("{0}{1}", HOME, "logoskipES.exe"));
-				StringBuilder sb2 = new StringBuilder(string.Format("\"{0}\"", target_logotxt));
-				sb2.Append(string.Format(" \"{0}\"", target_m2v));
+				StringBuilder tool_path = new StringBuilder(string.Format("{0}{1}", HOME, "logoskipES.exe"));
+				StringBuilder arguments = new StringBuilder(string.Format("\"{0}\"", target_logotxt));
+				arguments.Append(string.Format(" \"{0}\"", target_m2v));
 
 				System.Diagnostics.ProcessStartInfo psi =
-					new System.Diagnostics.ProcessStartInfo(sb.ToString(), sb2.ToString());
+					new System.Diagnostics.ProcessStartInfo(tool_path.ToString(), arguments.ToString());
 				mi_Process = System.Diagnostics.Process.Start(psi);
 
 				mi_Process.WaitForExit();
